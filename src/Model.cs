@@ -63,7 +63,7 @@ namespace NetWidget
             {
                 try
                 {
-                    IPInterfaceStatistics s = ni.GetIPStatistics();
+                    IPv4InterfaceStatistics s = ni.GetIPv4Statistics();
                     long r = s.BytesReceived, t = s.BytesSent;
                     // An interface whose statistics throw gets no entry here, so its next delta is
                     // skipped as well.

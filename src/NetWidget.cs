@@ -130,12 +130,28 @@ namespace NetWidget
         }
 
         /// <summary>
+        /// NETWIDGET_SERVER (e.g. http://127.0.0.1:8790) points every request at that server with
+        /// its own path and query, and every pinged or probed host at that server's host; unset,
+        /// nothing changes.
+        /// </summary>
+        public static string Url(string url)
+        {
+            var server = Environment.GetEnvironmentVariable("NETWIDGET_SERVER");
+            return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
+        public static string Host(string host)
+        {
+            var server = Environment.GetEnvironmentVariable("NETWIDGET_SERVER");
+            return string.IsNullOrEmpty(server) ? host : new Uri(server).Host;
+        }
+
+        /// <summary>
         /// Blocking GET that returns the body as UTF-8 text; the timeout covers both the connect
         /// and the reads.
         /// </summary>
         public static string Get(string url, int timeoutMs)
         {
-            var req = (HttpWebRequest)WebRequest.Create(url);
+            var req = (HttpWebRequest)WebRequest.Create(Url(url));
             req.Timeout = req.ReadWriteTimeout = timeoutMs;
             req.UserAgent = "NetWidget/1.0";
             req.KeepAlive = false;
@@ -321,7 +337,7 @@ namespace NetWidget
                 {
                     var ms = -1; var http = false;
                     foreach (var h in Hosts)
-                        try { var r = ping.Send(h, 1500); if (r.Status == IPStatus.Success) { ms = (int)r.RoundtripTime; break; } }
+                        try { var r = ping.Send(Net.Host(h), 1500); if (r.Status == IPStatus.Success) { ms = (int)r.RoundtripTime; break; } }
                         catch { }
                     // Times a full HTTP request, connect included, so the figure is usually higher
                     // than an ICMP round trip.
@@ -453,7 +469,7 @@ namespace NetWidget
             if (upload) new Random().NextBytes(rnd);
             while (!stop)
             {
-                var req = (HttpWebRequest)WebRequest.Create(url);
+                var req = (HttpWebRequest)WebRequest.Create(Net.Url(url));
                 req.UserAgent = "NetWidget/1.0"; req.Timeout = req.ReadWriteTimeout = 10000;
                 // Registered before any network call so Measure can abort it; the finally always
                 // unregisters it.
@@ -734,7 +750,7 @@ namespace NetWidget
                 {
                     using (var tcp = new TcpClient())
                     {
-                        var ar = tcp.BeginConnect(host, 443, null, null);
+                        var ar = tcp.BeginConnect(Net.Host(host), 443, null, null);
                         // Waits two seconds per host; a connect still pending after that is
                         // dropped when the client is disposed.
                         if (ar.AsyncWaitHandle.WaitOne(2000) && tcp.Connected) return true;

@@ -414,4 +414,52 @@ namespace NetWidget {
             base.WndProc(ref msg);
         }
     }
+
+    /// <summary>Подсказка индикатора: окно без рамки поверх всех, не забирает фокус и не видно в панели задач.
+    /// Размер — по тексту с полями, место — над индикатором, внутри рабочей области его экрана.</summary>
+    internal class TipWindow : Form {
+        const TextFormatFlags F = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
+        readonly float k;
+        readonly Font font = new Font("Segoe UI", 9f);
+        string text = "";
+
+        int S(float v) { return (int)Math.Round(v * k); }
+
+        public TipWindow(float scale) {
+            k = scale;
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.Manual;
+            ShowInTaskbar = false;
+            TopMost = true;
+            BackColor = Palette.Bg;
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
+        }
+
+        protected override bool ShowWithoutActivation { get { return true; } }
+
+        protected override CreateParams CreateParams {
+            // WS_EX_TOOLWINDOW keeps it out of Alt+Tab, WS_EX_NOACTIVATE keeps the focus where it is.
+            get { CreateParams p = base.CreateParams; p.ExStyle |= 0x80 | 0x08000000; return p; }
+        }
+
+        /// <summary>Lines are joined by '\n'; the tip sits S(6) above the anchor, clamped into the working area.</summary>
+        public void ShowAbove(string s, Rectangle anchor) {
+            text = s;
+            Size t = TextRenderer.MeasureText(s, font, Size.Empty, F);
+            int w = t.Width + 2 * S(10), h = t.Height + 2 * S(8);
+            Rectangle wa = Screen.FromRectangle(anchor).WorkingArea;
+            int x = Math.Max(wa.Left, Math.Min(anchor.Left + (anchor.Width - w) / 2, wa.Right - w));
+            int y = Math.Max(wa.Top, Math.Min(anchor.Top - h - S(6), wa.Bottom - h));
+            Bounds = new Rectangle(x, y, w, h);
+            Invalidate();
+            if (!Visible) Show();
+        }
+
+        protected override void OnPaint(PaintEventArgs e) {
+            e.Graphics.Clear(Palette.Bg);
+            using (Pen p = new Pen(Palette.Border))
+                e.Graphics.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
+            TextRenderer.DrawText(e.Graphics, text, font, new Point(S(10), S(8)), Palette.Fg, F);
+        }
+    }
 }
