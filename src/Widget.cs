@@ -60,7 +60,6 @@ namespace NetWidget {
         /// because App reads it right after setting this.
         /// </summary>
         public bool Compact {
-            get { return compact; }
             set { compact = value; ClientSize = value ? new Size(S(230), S(30)) : new Size(S(300), S(286)); Invalidate(); }
         }
 
