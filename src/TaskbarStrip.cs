@@ -406,9 +406,12 @@ namespace NetWidget {
                     Invalidate();
                     break;
                 case 0x8051:                                          // WM_APP + 0x51 – show the tip now
-                    // Forcing hot lets ShowTip's check pass without any mouse movement.
+                    // Forcing hot lets ShowTip's check pass without any mouse movement; it is given
+                    // back after, so only WM_MOUSEMOVE sets hover and requests its WM_MOUSELEAVE.
+                    bool was = hot;
                     hot = true;
                     ShowTip();
+                    hot = was;
                     return;
             }
             base.WndProc(ref msg);
