@@ -128,7 +128,7 @@ namespace NetWidget {
    // only one of OnSeen and this timer opens the dialog.
    if (needAsk) {
     Timer once = new Timer { Interval = 20000 };
-    once.Tick += (EventHandler)delegate { once.Stop(); once.Dispose(); if (needAsk) { needAsk = false; AskTrusted(true); } };
+    once.Tick += delegate { once.Stop(); once.Dispose(); if (needAsk) { needAsk = false; AskTrusted(true); } };
     once.Start();
    }
    // The wait callbacks run on pool threads, so the work is marshalled to the widget's thread.
@@ -141,40 +141,40 @@ namespace NetWidget {
   /// the current state each time the menu opens.
   /// </summary>
   void BuildMenu() {
-   menu.Items.Add("Скопировать IP", null, (EventHandler)delegate { w.CopyIp(); });
-   menu.Items.Add("Обновить IP", null, (EventHandler)delegate { m.Ext.Refresh(0); });
-   miSpeed = new ToolStripMenuItem("Замерить скорость интернета", null, (EventHandler)delegate { StartSpeedTest(); });
+   menu.Items.Add("Скопировать IP", null, delegate { w.CopyIp(); });
+   menu.Items.Add("Обновить IP", null, delegate { m.Ext.Refresh(0); });
+   miSpeed = new ToolStripMenuItem("Замерить скорость интернета", null, delegate { StartSpeedTest(); });
    menu.Items.Add(miSpeed);
    menu.Items.Add(new ToolStripSeparator());
    miGuardRoot = new ToolStripMenuItem("Правильный IP");
-   miWatch = new ToolStripMenuItem("Подсвечивать красным, если IP другой", null, (EventHandler)delegate { watchOn = s.watch = !s.watch; Store.Save(s); GuardChanged(); });
-   miSetIp = new ToolStripMenuItem("", null, (EventHandler)delegate { SetExpected(m.Ext.Ip); });
-   miTrust = new ToolStripMenuItem("", null, (EventHandler)delegate { Trust(m.Ext.Ip); });
-   miEditIp = new ToolStripMenuItem("Вписать правильные IP вручную…", null, (EventHandler)delegate { AskTrusted(false); });
-   miGuard = new ToolStripMenuItem("", null, (EventHandler)delegate { if (guardOn) TurnGuardOff(); else TurnGuardOn(); });
-   miInternetOn = new ToolStripMenuItem("Включить интернет", null, (EventHandler)delegate { EnableInternet(null); });
-   miGuardRemove = new ToolStripMenuItem("Удалить правило брандмауэра из Windows…", null, (EventHandler)delegate { RemoveGuard(); });
+   miWatch = new ToolStripMenuItem("Подсвечивать красным, если IP другой", null, delegate { watchOn = s.watch = !s.watch; Store.Save(s); GuardChanged(); });
+   miSetIp = new ToolStripMenuItem("", null, delegate { SetExpected(m.Ext.Ip); });
+   miTrust = new ToolStripMenuItem("", null, delegate { Trust(m.Ext.Ip); });
+   miEditIp = new ToolStripMenuItem("Вписать правильные IP вручную…", null, delegate { AskTrusted(false); });
+   miGuard = new ToolStripMenuItem("", null, delegate { if (guardOn) TurnGuardOff(); else TurnGuardOn(); });
+   miInternetOn = new ToolStripMenuItem("Включить интернет", null, delegate { EnableInternet(null); });
+   miGuardRemove = new ToolStripMenuItem("Удалить правило брандмауэра из Windows…", null, delegate { RemoveGuard(); });
    miGuardRoot.DropDownItems.AddRange(new ToolStripItem[] { miWatch, miSetIp, miTrust, miEditIp, new ToolStripSeparator(), miGuard, miInternetOn, miGuardRemove });
    menu.Items.Add(miGuardRoot);
    menu.Items.Add(new ToolStripSeparator());
-   miTaskbar = new ToolStripMenuItem("IP в панели задач (щелчок открывает виджет)", null, (EventHandler)delegate { SetTaskbarMode(!s.taskbar); });
+   miTaskbar = new ToolStripMenuItem("IP в панели задач (щелчок открывает виджет)", null, delegate { SetTaskbarMode(!s.taskbar); });
    menu.Items.Add(miTaskbar);
-   miCompact = new ToolStripMenuItem("", null, (EventHandler)delegate { SetCompact(!s.compact); });
-   miBytes = new ToolStripMenuItem("Скорость в МБ/с (как при скачивании)", null, (EventHandler)delegate { s.bytes = m.Bytes = !s.bytes; Store.Save(s); w.Invalidate(); });
-   miTop = new ToolStripMenuItem("Поверх всех окон", null, (EventHandler)delegate { s.topmost = !s.topmost; w.TopMost = s.topmost; Store.Save(s); });
+   miCompact = new ToolStripMenuItem("", null, delegate { SetCompact(!s.compact); });
+   miBytes = new ToolStripMenuItem("Скорость в МБ/с (как при скачивании)", null, delegate { s.bytes = m.Bytes = !s.bytes; Store.Save(s); w.Invalidate(); });
+   miTop = new ToolStripMenuItem("Поверх всех окон", null, delegate { s.topmost = !s.topmost; w.TopMost = s.topmost; Store.Save(s); });
    // Failures are ignored; the check mark is read again from Autostart.IsOn the next time the menu
    // opens.
-   miAuto = new ToolStripMenuItem("Запускать вместе с Windows", null, (EventHandler)delegate { try { Autostart.Set(!Autostart.IsOn); } catch { } });
+   miAuto = new ToolStripMenuItem("Запускать вместе с Windows", null, delegate { try { Autostart.Set(!Autostart.IsOn); } catch { } });
    menu.Items.Add(miCompact);
    menu.Items.Add(miBytes);
    menu.Items.Add(miTop);
    menu.Items.Add(miAuto);
    menu.Items.Add(new ToolStripSeparator());
-   miShow = new ToolStripMenuItem("", null, (EventHandler)delegate { ToggleWidget(); });
+   miShow = new ToolStripMenuItem("", null, delegate { ToggleWidget(); });
    menu.Items.Add(miShow);
    // Uninstalling is left to a new process of the same executable started with --uninstall.
-   menu.Items.Add("Удалить виджет с компьютера…", null, (EventHandler)delegate { try { Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--uninstall") { UseShellExecute = false }); } catch { } });
-   menu.Items.Add("Выход", null, (EventHandler)delegate { ExitThread(); });
+   menu.Items.Add("Удалить виджет с компьютера…", null, delegate { try { Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--uninstall") { UseShellExecute = false }); } catch { } });
+   menu.Items.Add("Выход", null, delegate { ExitThread(); });
    menu.Opening += delegate {
     string ip = m.Ext.Ip;
     miSpeed.Enabled = !m.Speed.Running;
