@@ -2,13 +2,7 @@
  * Provides the named events other copies of the widget use to ask the running one to show its
  * window or to exit, plus a plain holder for connection details.
  */
-using System.Drawing.Drawing2D;
-using System.IO.Pipes;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Threading;
-using System.Web.Script.Serialization;
-using WinForms = System.Windows.Forms;
 
 namespace NetWidget
 {
