@@ -298,7 +298,7 @@ namespace NetWidget {
    m.Sample();
    UpdateMismatch();
    if (w.Visible) w.Invalidate();
-   string[] dn = Fmt.Speed(m.Down[59], m.Bytes), up = Fmt.Speed(m.Up[59], m.Bytes);
+   string[] dn = Fmt.Speed(m.Down[Model.N - 1], m.Bytes), up = Fmt.Speed(m.Up[Model.N - 1], m.Bytes);
    // Status priority: blocked, then mismatch, then guard off, paused, armed.
    string hold = blocked ? " · интернет отключён" : m.Mismatch ? " · НЕ ТОТ IP" : !guardOn ? "" : paused ? " · защита на паузе" : " · защита";
    string tip = "↓ " + dn[0] + " " + dn[1] + "   ↑ " + up[0] + " " + up[1] + "\nIP " + (m.Ext.Ip ?? "—") + hold;

@@ -32,7 +32,7 @@ namespace NetWidget {
                     p.AddArc(0, s - d - 0.5f, d, d, 90, 90);
                     p.CloseFigure();
                     using (SolidBrush fill = new SolidBrush(alert ? Color.FromArgb(0xC6, 0x28, 0x28)
-                                                                  : Color.FromArgb(0x1F, 0x21, 0x25)))
+                                                                  : Palette.Bg))
                         g.FillPath(fill, p);
                 }
                 // The stroke is 11 percent of the side but never below 1.6; at 32 pixels it is
@@ -41,9 +41,9 @@ namespace NetWidget {
                 // The left arrow runs down from 20 to 80 percent of the height and the right one
                 // runs up from 80 to 20 percent, each with a head 17 percent of the side; at 32
                 // pixels they sit at x 10.56 and 21.44.
-                Arrow(g, alert ? Color.White : Color.FromArgb(0x4F, 0xC3, 0xF7), pen,
+                Arrow(g, alert ? Color.White : Palette.Down, pen,
                       s * 0.33f, s * 0.2f, s * 0.8f, s * 0.17f, true);
-                Arrow(g, alert ? Color.White : Color.FromArgb(0xFF, 0xB7, 0x4D), pen,
+                Arrow(g, alert ? Color.White : Palette.Up, pen,
                       s * 0.67f, s * 0.8f, s * 0.2f, s * 0.17f, false);
             }
             return bmp;

@@ -352,10 +352,10 @@ namespace NetWidget {
             s.Append("Внешний IP: ").Append(m.Ext.Ip ?? "—");
             if (!string.IsNullOrEmpty(m.Ext.Geo)) s.Append('\n').Append(m.Ext.Geo);
             if (m.Mismatch) s.Append("\nНЕ ТОТ IP — должен быть ").Append(m.Trusted);
-            // Speeds come from element 59 of the Down and Up series, with Fmt.Speed's two parts
-            // joined by a space.
-            string[] down = Fmt.Speed(m.Down[59], m.Bytes);
-            string[] up = Fmt.Speed(m.Up[59], m.Bytes);
+            // Speeds come from the newest point of the Down and Up series, with Fmt.Speed's two
+            // parts joined by a space.
+            string[] down = Fmt.Speed(m.Down[Model.N - 1], m.Bytes);
+            string[] up = Fmt.Speed(m.Up[Model.N - 1], m.Bytes);
             s.Append("\n↓ ").Append(down[0]).Append(' ').Append(down[1])
              .Append("   ↑ ").Append(up[0]).Append(' ').Append(up[1]);
             if (m.Guard == 1) s.Append("\nЗащита IP включена");
