@@ -113,8 +113,7 @@ namespace NetWidget {
    };
    // The code treats true as blocked, false as the rule being present but not blocking, and null
    // as no rule installed.
-   bool? off = Guard.IsBlocked();
-   if (off == true) blocked = true;
+   if (Guard.IsBlocked() == true) blocked = true;
    GuardChanged();
    m.Start();
    timer.Tick += Tick;

@@ -43,10 +43,7 @@ namespace NetWidget
             if (big && v < 100)
                 fmt = v.ToString("0.0", Ru);
             else
-            {
-                double rv = Math.Round(v);
-                fmt = rv.ToString("#,0", Ru);
-            }
+                fmt = Math.Round(v).ToString("#,0", Ru);
             return new[] { fmt, u };
         }
 
@@ -55,10 +52,7 @@ namespace NetWidget
             // Example: 2,500,000,000 gives "2,5 Гбит/с" and exactly 1,000,000,000 gives "1
             // Гбит/с"; 100,000,000 falls through to "100 Мбит/с".
             if (bits >= 1000000000L)
-            {
-                double g = bits / 1e9;
-                return g.ToString("0.#", Ru) + " Гбит/с";
-            }
+                return (bits / 1e9).ToString("0.#", Ru) + " Гбит/с";
             return (bits / 1e6).ToString("0", Ru) + " Мбит/с";
         }
     }

@@ -91,7 +91,7 @@ namespace NetWidget
             // pick holds the chosen physical adapter and ip its address; pickHasGateway records
             // whether that choice had a default gateway.
             var link = new LinkInfo();
-            var pick = default(NetworkInterface); var ip = default(string);
+            NetworkInterface pick = null; string ip = null;
             var pickHasGateway = false;
             foreach (var ni in All().Where(x => x.OperationalStatus == OperationalStatus.Up &&
                                                  x.NetworkInterfaceType != NetworkInterfaceType.Loopback))
@@ -99,7 +99,7 @@ namespace NetWidget
                 // Adapters whose properties cannot be read are skipped instead of aborting the
                 // scan.
                 IPInterfaceProperties ipp; try { ipp = ni.GetIPProperties(); } catch { continue; }
-                var addr = default(string);
+                string addr = null;
                 // Takes the first IPv4 address that is not link-local 169.254.x.x; adapters
                 // without one are skipped.
                 foreach (var a in ipp.UnicastAddresses)
@@ -193,9 +193,6 @@ namespace NetWidget
         /// are tried again later.
         /// </summary>
         readonly Dictionary<string, string> geoCache = new Dictionary<string, string>();
-        public ExternalIp()
-        {
-        }
         /// <summary>
         /// Services are tried in this order, wrapping around; Fetch's out index points into this
         /// array.

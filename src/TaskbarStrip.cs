@@ -213,7 +213,7 @@ namespace NetWidget {
             int barH = r.B - r.T;
             // at is the screen x where the indicator starts; a rebar ending at 1700 with a
             // 120-pixel indicator gives 1580.
-            int at = (r.R - width);
+            int at = r.R - width;
 
             // The switcher is moved only when its right edge is off, so repeated calls do nothing
             // once it is in place; Math.Max keeps its width from going negative.
@@ -362,9 +362,8 @@ namespace NetWidget {
             else if (m.Guard == 2) s.Append("\nЗащита IP на паузе");
             else if (m.Guard == 3) s.Append("\nИнтернет отключён защитой");
             s.Append("\n\nЩелчок — открыть виджет, правая кнопка — меню");
-            string text = s.ToString();
             // Shown above the indicator's own screen bounds.
-            tip.ShowAbove(text, ScreenBounds);
+            tip.ShowAbove(s.ToString(), ScreenBounds);
         }
 
         protected override void WndProc(ref Message msg) {
