@@ -89,7 +89,7 @@ namespace NetWidget {
             // otherwise the button row.
             int bottom = ok.Bottom;
             if (link != null) {
-                LinkLabel reset = new LinkLabel {
+                LinkLabel linkLabel = new LinkLabel {
                     Text = link,
                     Font = new Font("Segoe UI", 9f),
                     AutoSize = true,
@@ -101,10 +101,10 @@ namespace NetWidget {
                 };
                 // A zero height in MaximumSize leaves the height free while capping the width, so
                 // a long link text wraps inside the padding.
-                reset.MaximumSize = new Size(width - 2 * pad, 0);
-                reset.LinkClicked += (o, e) => Choose(3);
-                Controls.Add(reset);
-                bottom = reset.Bottom;
+                linkLabel.MaximumSize = new Size(width - 2 * pad, 0);
+                linkLabel.LinkClicked += (o, e) => Choose(3);
+                Controls.Add(linkLabel);
+                bottom = linkLabel.Bottom;
             }
 
             ClientSize = new Size(width, bottom + S(20));
@@ -124,8 +124,8 @@ namespace NetWidget {
                 UseVisualStyleBackColor = false
             };
             b.FlatAppearance.BorderSize = 0;
-            Size text_size = TextRenderer.MeasureText(text, b.Font);
-            b.Size = new Size(Math.Max(S(130), text_size.Width + S(32)), S(34));
+            Size textSize = TextRenderer.MeasureText(text, b.Font);
+            b.Size = new Size(Math.Max(S(130), textSize.Width + S(32)), S(34));
             b.Click += (o, e) => Choose(choice);
             return b;
         }

@@ -83,7 +83,7 @@ namespace NetWidget {
    w.GuardClicked = ShowBlockedAlert;
    // Reading Handle creates the window handle now, which Place and every later w.BeginInvoke from
    // the callbacks depend on.
-   IntPtr placed = w.Handle;
+   IntPtr handle = w.Handle;
    w.TopMost = s.topmost;
    Place();
    int sz = SystemInformation.SmallIconSize.Width;

@@ -36,15 +36,15 @@ namespace NetWidget
                 v = big ? b / 1e6 : b / 1000;
                 u = big ? "Мбит/с" : "Кбит/с";
             }
-            string fmt;
+            string number;
             // Only the large unit below 100 shows one decimal; the small unit and values of 100 or
             // more are rounded to whole numbers, e.g. 1500.4 КБ/с is not reached because of the
             // switch, while 150.3 МБ/с shows "150".
             if (big && v < 100)
-                fmt = v.ToString("0.0", Ru);
+                number = v.ToString("0.0", Ru);
             else
-                fmt = Math.Round(v).ToString("#,0", Ru);
-            return new[] { fmt, u };
+                number = Math.Round(v).ToString("#,0", Ru);
+            return new[] { number, u };
         }
 
         public static string LinkSpeed(long bits)

@@ -427,8 +427,8 @@ namespace NetWidget
             var sw = Stopwatch.StartNew();
             // Warm-up length: a 10-second window gives min(2, 2.5) = 2 s, a 4-second window gives
             // 1 s.
-            var open = Math.Min(2.0, seconds * 0.25);
-            double t0 = 0, meter = 0; long b0 = -1, at = 0;
+            var warmUp = Math.Min(2.0, seconds * 0.25);
+            double t0 = 0, liveTime = 0; long b0 = -1, liveBytes = 0;
             // Ends when the window runs out or every worker has thrown.
             while (sw.Elapsed.TotalSeconds < seconds && Thread.VolatileRead(ref failed) < workers)
             {
@@ -436,10 +436,10 @@ namespace NetWidget
                 var now = sw.Elapsed.TotalSeconds; var b = Interlocked.Read(ref total);
                 // Live is bytes per second over the last 0.6 s or more: 3,000,000 bytes in 0.6 s
                 // gives 5,000,000.
-                if (now - meter >= 0.6) { Live = (b - at) / (now - meter); at = b; meter = now; } // Live — просто текущая скорость для цифр
+                if (now - liveTime >= 0.6) { Live = (b - liveBytes) / (now - liveTime); liveBytes = b; liveTime = now; } // Live — просто текущая скорость для цифр
                 // The baseline is taken at the first 200 ms sample after warm-up, so t0 can be a
-                // little past open.
-                if (b0 < 0 && now >= open) { b0 = b; t0 = now; }
+                // little past warmUp.
+                if (b0 < 0 && now >= warmUp) { b0 = b; t0 = now; }
             }
             var t1 = sw.Elapsed.TotalSeconds; var b1 = Interlocked.Read(ref total);
             // Workers check stop between reads and writes; the aborts that follow release any that
@@ -447,7 +447,7 @@ namespace NetWidget
             stop = true;
             HttpWebRequest[] live;                                // снимок под блокировкой: поток может сам убрать запрос
             lock (active) live = active.ToArray();
-            foreach (var live1 in live) try { live1.Abort(); } catch { }
+            foreach (var req in live) try { req.Abort(); } catch { }
             // Each join waits up to three seconds, so a stuck worker cannot hold the caller for
             // long.
             foreach (var th in ths) th.Join(3000);
@@ -461,9 +461,9 @@ namespace NetWidget
         void Stream(string url, bool upload)
         {
             // Each worker has its own buffer; for downloads it only receives data.
-            var rnd = new byte[65536];
+            var buffer = new byte[65536];
             // Random upload data, so compression along the path does not inflate the rate.
-            if (upload) new Random().NextBytes(rnd);
+            if (upload) new Random().NextBytes(buffer);
             while (!stop)
             {
                 var req = (HttpWebRequest)WebRequest.Create(Net.Url(url));
@@ -484,12 +484,12 @@ namespace NetWidget
                             int off = 0;
                             while (off < WriteBytes && !stop)
                             {
-                                var n = Math.Min(rnd.Length, WriteBytes - off);
-                                s.Write(rnd, 0, n);
+                                var n = Math.Min(buffer.Length, WriteBytes - off);
+                                s.Write(buffer, 0, n);
                                 // Counted after each chunk is written, not at the end of the
                                 // request.
                                 Interlocked.Add(ref total, n);
-                                off += rnd.Length;
+                                off += buffer.Length;
                             }
                         }
                         // After a stop the response is not awaited, so the worker ends without
@@ -506,7 +506,7 @@ namespace NetWidget
                         using (var s = resp.GetResponseStream())
                         {
                             int n;
-                            while (!stop && (n = s.Read(rnd, 0, rnd.Length)) > 0) Interlocked.Add(ref total, n);
+                            while (!stop && (n = s.Read(buffer, 0, buffer.Length)) > 0) Interlocked.Add(ref total, n);
                         }
                     }
                 }

@@ -238,15 +238,15 @@ namespace NetWidget {
             // The root of the window under the sample point must be the taskbar, so a window
             // covering it is never sampled.
             if (GetAncestor(at, 2 /*GA_ROOT*/) != tray) return;
-            int width = n.R - n.L;
+            int areaWidth = n.R - n.L;
             try {
-                using (Bitmap strip = new Bitmap(width, 1, PixelFormat.Format24bppRgb))
+                using (Bitmap strip = new Bitmap(areaWidth, 1, PixelFormat.Format24bppRgb))
                 using (Graphics g = Graphics.FromImage(strip)) {
-                    g.CopyFromScreen(n.L, n.T + 1, 0, 0, new Size(width, 1));
+                    g.CopyFromScreen(n.L, n.T + 1, 0, 0, new Size(areaWidth, 1));
                     List<Color> seen = new List<Color>();
                     // Every fifth pixel from x 1 is collected; a 200-pixel area gives 40 samples,
                     // and after sorting by Lum element 20 is taken.
-                    for (int x = 1; x < width; x += 5) seen.Add(strip.GetPixel(x, 0));
+                    for (int x = 1; x < areaWidth; x += 5) seen.Add(strip.GetPixel(x, 0));
                     seen.Sort(delegate(Color a, Color b) { return Lum(a).CompareTo(Lum(b)); });
                     Color picked = seen[seen.Count / 2];   // the median is the background, not the theme accent
                     // Repaints only when the colour actually changed.
@@ -316,13 +316,13 @@ namespace NetWidget {
                         string txt = Text(out fg);
                         drawn = txt + "|" + m.Guard + "|" + alarm + "|" + fg.ToArgb();
 
-                        Size ip = TextRenderer.MeasureText(g, txt, font, Size.Empty, F);
+                        Size textSize = TextRenderer.MeasureText(g, txt, font, Size.Empty, F);
                         // The status dot and the text are centred together as one group.
                         int dot = (m.Guard != 0 && !alarm) ? S(12) : 0;
                         // The dot gets an S(12) slot but is drawn 7k wide, leaving a gap before
                         // the text; a client of 120 with a 12 slot and 90 of text puts the group
                         // at 9 and the text at 21.
-                        int left = (w - dot - ip.Width) / 2;
+                        int left = (w - dot - textSize.Width) / 2;
 
                         if (dot > 0) {
                             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -334,7 +334,7 @@ namespace NetWidget {
                                 g.FillEllipse(sb, left, h / 2f - d / 2f, d, d);
                             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.Default;
                         }
-                        TextRenderer.DrawText(g, txt, font, new Point(left + dot, (h - ip.Height) / 2), fg, F);
+                        TextRenderer.DrawText(g, txt, font, new Point(left + dot, (h - textSize.Height) / 2), fg, F);
                     }
                     using (Graphics g = Graphics.FromHwnd(Handle))
                         g.DrawImageUnscaled(off, 0, 0);

@@ -240,14 +240,14 @@ namespace NetWidget {
             using (SolidBrush br = new SolidBrush(fill)) g.FillRectangle(br, b);
             TextRenderer.DrawText(g, "Замерить скорость", font, b, Color.White, F | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             // Two lines beside the button: the phase and its live rate, or the results, or the error.
-            string a, b2 = ""; Color c = Palette.Fg;
-            if (t.Running) { a = t.Uploading ? "Отдача…" : "Загрузка…"; b2 = (t.Uploading ? "↑ " : "↓ ") + Rate(t.Live, m.Bytes); }
-            else if (t.Error != null) { a = t.Error; c = Palette.Bad; }
-            else if (t.Down >= 0) { a = "↓ " + Rate(t.Down, m.Bytes) + " · " + t.When.ToString("HH:mm"); b2 = "↑ " + (t.Up >= 0 ? Rate(t.Up, m.Bytes) : "—"); }
+            string line1, line2 = ""; Color c = Palette.Fg;
+            if (t.Running) { line1 = t.Uploading ? "Отдача…" : "Загрузка…"; line2 = (t.Uploading ? "↑ " : "↓ ") + Rate(t.Live, m.Bytes); }
+            else if (t.Error != null) { line1 = t.Error; c = Palette.Bad; }
+            else if (t.Down >= 0) { line1 = "↓ " + Rate(t.Down, m.Bytes) + " · " + t.When.ToString("HH:mm"); line2 = "↑ " + (t.Up >= 0 ? Rate(t.Up, m.Bytes) : "—"); }
             else return;
             int x = b.Right + S(8), tw = w - x - S(10);
-            if (b2.Length == 0) TextRenderer.DrawText(g, a, small, new Rectangle(x, b.Top, tw, b.Height), c, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.VerticalCenter);
-            else { Draw(g, a, small, c, x, b.Top, tw); Draw(g, b2, small, c, x, b.Top + small.Height + S(2), tw); }
+            if (line2.Length == 0) TextRenderer.DrawText(g, line1, small, new Rectangle(x, b.Top, tw, b.Height), c, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.VerticalCenter);
+            else { Draw(g, line1, small, c, x, b.Top, tw); Draw(g, line2, small, c, x, b.Top + small.Height + S(2), tw); }
         }
 
         void PaintButton(Graphics g, Rectangle r, Part part, Color hover) {
