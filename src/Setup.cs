@@ -28,7 +28,7 @@ namespace NetWidget
         {
             var t = Type.GetTypeFromProgID("WScript.Shell");
             object shell = Activator.CreateInstance(t);
-            object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
+            object link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
             try
             {
                 var lt = link.GetType();
@@ -303,7 +303,7 @@ namespace NetWidget
             float scale;
             // Sizes are scaled from the screen's DPI against 96. At 144 DPI the scale is 1.5, so
             // the width 470 becomes 705 pixels.
-            using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero)) scale = g.DpiX / 96f;
+            using (var g = Graphics.FromHwnd(IntPtr.Zero)) scale = g.DpiX / 96f;
             int width = (int)(470 * scale);
 
             Text = "Виджет сети — правильный IP";
@@ -360,7 +360,7 @@ namespace NetWidget
                 if (Array.IndexOf(list, ip) >= 0) return;
                 // The current IP is added on a new line after the existing text, with trailing
                 // whitespace removed first; in an empty box it becomes the only line.
-                box.Text = (box.Text.TrimEnd() .Length > 0 ? box.Text.TrimEnd() + "\r\n" : "") + ip;
+                box.Text = (box.Text.TrimEnd().Length > 0 ? box.Text.TrimEnd() + "\r\n" : "") + ip;
                 box.SelectionStart = box.Text.Length;
             };
 
