@@ -46,7 +46,7 @@ namespace NetWidget
         /// <summary>
         /// Adapter types accepted as physical: Ethernet variants, Wi-Fi and mobile broadband.
         /// </summary>
-        static readonly HashSet<NetworkInterfaceType> Wired = new HashSet<NetworkInterfaceType>
+        static readonly HashSet<NetworkInterfaceType> PhysicalTypes = new HashSet<NetworkInterfaceType>
         {
             NetworkInterfaceType.Ethernet, NetworkInterfaceType.Wireless80211, NetworkInterfaceType.GigabitEthernet,
             NetworkInterfaceType.FastEthernetT, NetworkInterfaceType.FastEthernetFx, NetworkInterfaceType.Ethernet3Megabit,
@@ -65,7 +65,7 @@ namespace NetWidget
         // Физическая карта: провод/Wi-Fi, не виртуалка/VPN. По открытым данным (SoftEther, Hamachi, tuntap)
         // tap-драйвер исторически создаёт ADAPTER_TYPE_ETHERNET, поэтому по типу карту не отфильтровать
         // и vEthernet Hyper-V/WSL с MAC сетевой карты провода отличить нельзя — только по имени/подписи.
-        static bool IsPhysical(NetworkInterface ni) { return Wired.Contains(ni.NetworkInterfaceType) && !Virtual.IsMatch(ni.Name + " " + ni.Description); }
+        static bool IsPhysical(NetworkInterface ni) { return PhysicalTypes.Contains(ni.NetworkInterfaceType) && !Virtual.IsMatch(ni.Name + " " + ni.Description); }
 
         // Поднятые реальные проводные/Wi-Fi карты
         public static List<NetworkInterface> Physical()
